@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-using CommonLogger = AudioSupervisor.Common.Logger;
+using CommonLogger = AudioSupervisor.WPF.Logger;
 
 namespace AudioSupervisor.WPF;
 

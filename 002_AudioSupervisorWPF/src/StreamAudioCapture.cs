@@ -207,13 +207,14 @@ namespace AudioSupervisor.WPF
                 Logger.Error($"Flux '{_name}' : Erreur HTTP - {details}", ex);
                 throw new Exception($"Erreur HTTP: {details}", ex);
             }
-            catch (TaskCanceledException ex)
+            // A cancellation asked by Stop is no timeout: it goes up to StreamAudioAsync, which ends.
+            catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
             {
                 StatusChanged?.Invoke(this, "Timeout de connexion");
                 Logger.Warning($"Flux '{_name}' : Timeout de connexion");
                 throw new Exception($"Timeout: Le serveur ne répond pas assez vite", ex);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 StatusChanged?.Invoke(this, $"Erreur inattendue: {ex.Message}");
                 Logger.Error($"Flux '{_name}' : Erreur inattendue", ex);
@@ -585,12 +586,18 @@ namespace AudioSupervisor.WPF
 
         /// <summary>
         /// Waits up to 5 s for the task to finish before disposing the HttpClient and the token
-        /// source.
+        /// source. A task that ended cancelled (Stop during a reconnect wait) is not an error.
         /// </summary>
         public void Dispose()
         {
             Stop();
-            _streamTask?.Wait(TimeSpan.FromSeconds(5));
+            try
+            {
+                _streamTask?.Wait(TimeSpan.FromSeconds(5));
+            }
+            catch (AggregateException ex) when (ex.InnerException is OperationCanceledException)
+            {
+            }
             _httpClient?.Dispose();
             _cts?.Dispose();
         }

@@ -323,11 +323,13 @@ public class AudioAnalyzer : IAudioAnalyzer
                 {
                     return (true, patternLength);
                 }
+
+                // The count is kept for the next call, which must find a pattern too.
+                return (false, 0);
             }
         }
 
-        // Reached when no pattern length qualified, or a pattern was found but the counter is
-        // still below two.
+        // Reached when no pattern length qualified.
         _loopDetectedCount = 0;
         return (false, 0);
     }

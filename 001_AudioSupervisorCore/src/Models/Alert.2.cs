@@ -75,7 +75,7 @@ public class AlertChannel
 /// <summary>
 /// Record of an alert that was sent (or skipped)
 /// </summary>
-public class Alert
+public partial class Alert
 {
     /// <summary>
     /// One row is written per event and channel attempt.
@@ -116,10 +116,5 @@ public class Alert
     /// </summary>
     public DateTime Timestamp { get; set; } = DateTime.UtcNow;
 
-    // Navigation
-    public Event Event { get; set; } = null!;
-    /// <summary>
-    /// Both navigations are required and are null-forgiving until loaded.
-    /// </summary>
-    public AlertChannel AlertChannel { get; set; } = null!;
+    // Navigation: Event and AlertChannel, in Alert.cs
 }

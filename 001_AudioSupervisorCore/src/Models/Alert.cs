@@ -4,28 +4,15 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace AudioSupervisor.Core.Models
 {
-    public class Alert
+    public partial class Alert
     {
-        [Key]
-        public int Id { get; set; }
-
-        [Required]
-        public int EventId { get; set; }
-
         [ForeignKey(nameof(EventId))]
         public Event Event { get; set; } = null!;
 
-        [Required]
-        public int AlertChannelId { get; set; }
-
+        /// <summary>
+        /// Both navigations are required and are null-forgiving until loaded.
+        /// </summary>
         [ForeignKey(nameof(AlertChannelId))]
         public AlertChannel AlertChannel { get; set; } = null!;
-
-        public AlertStatus Status { get; set; }
-
-        [MaxLength(1000)]
-        public string? ErrorMessage { get; set; }
-
-        public DateTime Timestamp { get; set; } = DateTime.UtcNow;
     }
 }

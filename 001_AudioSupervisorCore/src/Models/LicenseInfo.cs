@@ -127,4 +127,16 @@ namespace AudioSupervisor.Core.Models
         [JsonPropertyName("hwid")]
         public string Hwid { get; set; } = string.Empty;
     }
+
+    /// <summary>
+    /// Réponse de libération de licence ("released" en cas de succès)
+    /// </summary>
+    public class LicenseReleaseResponse
+    {
+        [JsonPropertyName("status")]
+        public string Status { get; set; } = string.Empty;
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+    }
 }

@@ -16,7 +16,7 @@ public enum SourceType
 /// <summary>
 /// Represents an audio source to monitor (device or stream)
 /// </summary>
-public class Source
+public partial class Source
 {
     /// <summary>
     /// Identity key for the source; events refer to it through SourceId.

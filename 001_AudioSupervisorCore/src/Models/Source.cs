@@ -5,17 +5,8 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace AudioSupervisor.Core.Models
 {
-    public class Source
+    public partial class Source
     {
-        [Key]
-        public int Id { get; set; }
-
-        [Required]
-        [MaxLength(200)]
-        public string Name { get; set; } = string.Empty;
-
-        public SourceType Type { get; set; }
-
         [MaxLength(500)]
         public string? DeviceId { get; set; }
 
@@ -24,8 +15,6 @@ namespace AudioSupervisor.Core.Models
 
         [MaxLength(50)]
         public string? CodecHint { get; set; }
-
-        public bool Enabled { get; set; } = true;
 
         public double SilenceThresholdDbfs { get; set; } = -50.0;
 
@@ -37,10 +26,6 @@ namespace AudioSupervisor.Core.Models
 
         public int Priority { get; set; } = 2;
 
-        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
-
         public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
-
-        public ICollection<Event> Events { get; set; } = new List<Event>();
     }
 }

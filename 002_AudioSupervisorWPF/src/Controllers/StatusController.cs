@@ -51,12 +51,12 @@ namespace AudioSupervisor.WPF.Controllers
 
             // Check for critical issues (errors in last 5 minutes)
             var criticalSince = DateTime.UtcNow.AddMinutes(-5);
-            // Counts ERROR and CRITICAL events in the last 5 minutes. Example: 6 gives DEGRADED, 1
-            // to 5 gives WARNING, 0 gives HEALTHY.
+            // Counts Error-kind and Critical-level events in the last 5 minutes. Example: 6 gives
+            // DEGRADED, 1 to 5 gives WARNING, 0 gives HEALTHY.
             var criticalEvents = await _context.Events
                 .CountAsync(e => e.Timestamp >= criticalSince &&
-                               (e.Level == Core.Models.EventLevel.ERROR ||
-                                e.Level == Core.Models.EventLevel.CRITICAL));
+                               (e.Kind == Core.Models.EventKind.Error ||
+                                e.Level == Core.Models.EventLevel.Critical));
 
             // Determine overall health
             string overall;
