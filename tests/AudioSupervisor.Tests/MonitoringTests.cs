@@ -95,4 +95,19 @@ public class MonitoringTests : IDisposable
         Assert.Equal([EventKind.SilenceStart], Events());
         Assert.Equal("⏹️ Arrêté", source.Status);
     }
+
+    [Fact]
+    public async Task UnreachableStreamRecordsFluxDownOnce()
+    {
+        using var radio = new LocalHttpServer(404, "text/plain", []);
+        var source = SourceMonitoringService.ToViewModel(TestSupport.AddSource("Radio absente", radio.Url + "live"));
+
+        SourceMonitoringService.StartCapture(source, _alerts);
+        // That text follows the second failed attempt and its ErrorOccurred.
+        await TestSupport.WaitUntil(() => source.Status.StartsWith("Reconnexion dans 2s"));
+        SourceMonitoringService.StopCapture(source);
+
+        Assert.Equal(2, radio.Bodies.Count);
+        Assert.Equal([EventKind.FluxDown], Events());
+    }
 }
