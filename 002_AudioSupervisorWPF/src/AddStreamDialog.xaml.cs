@@ -35,7 +35,7 @@ public partial class AddStreamDialog : Window
         }
         
         // Validation basique de l'URL
-        if (!UrlTextBox.Text.StartsWith("http://") && !UrlTextBox.Text.StartsWith("https://"))
+        if (!UrlTextBox.Text.Trim().StartsWith("http://") && !UrlTextBox.Text.Trim().StartsWith("https://"))
         {
             MessageBox.Show("L'URL doit commencer par http:// ou https://", "URL invalide",
                 MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -26,15 +26,17 @@ public class AudioDeviceEnumerator
                 // A failure on one device, such as reading its MixFormat, skips only that device.
                 try
                 {
+                    // Each AudioClient read makes a new native client, so one is taken and released.
+                    using var audioClient = device.AudioClient;
                     var info = new AudioDeviceInfo
                     {
                         Id = device.ID,
                         FriendlyName = device.FriendlyName,
                         IsDefault = device.ID == defaultDevice?.ID,
                         State = device.State.ToString(),
-                        Channels = device.AudioClient.MixFormat.Channels,
-                        SampleRate = device.AudioClient.MixFormat.SampleRate,
-                        BitsPerSample = device.AudioClient.MixFormat.BitsPerSample
+                        Channels = audioClient.MixFormat.Channels,
+                        SampleRate = audioClient.MixFormat.SampleRate,
+                        BitsPerSample = audioClient.MixFormat.BitsPerSample
                     };
                     devices.Add(info);
                 }

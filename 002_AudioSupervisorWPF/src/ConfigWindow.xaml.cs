@@ -103,10 +103,11 @@ namespace AudioSupervisor.WPF
 
                     if (prefs != null)
                     {
-                        AutoStartWebServerCheckBox.IsChecked = prefs.AutoStart;
                         // Any stored int is shown, even one outside 1-65535; range checking
-                        // happens only when the server is started.
+                        // happens only when the server is started. The port is filled first, as
+                        // setting a check box saves the preferences with it.
                         WebServerPortTextBox.Text = prefs.Port.ToString();
+                        AutoStartWebServerCheckBox.IsChecked = prefs.AutoStart;
                         AllowExternalAccessCheckBox.IsChecked = prefs.AllowExternalAccess;
                     }
                 }

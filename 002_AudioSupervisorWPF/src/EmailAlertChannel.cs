@@ -45,7 +45,7 @@ public class EmailAlertChannel : IAlertChannel
 
             // Title and message are placed into the HTML body as they are, so any markup they
             // contain is rendered.
-            var mail = new MailMessage(_from, _to)
+            using var mail = new MailMessage(_from, _to)
             {
                 Subject = $"[AudioSupervisor] {title}",
                 Body = $@"

@@ -53,9 +53,11 @@ namespace AudioSupervisor.WPF
         {
             if (_isRunning) return;
 
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
+            var token = _cts.Token;
             _isRunning = true;
-            _streamTask = Task.Run(() => StreamAudioAsync(_cts.Token));
+            _streamTask = Task.Run(() => StreamAudioAsync(token));
         }
 
         /// <summary>
@@ -114,6 +116,9 @@ namespace AudioSupervisor.WPF
                     }
                 }
             }
+
+            // Ended by itself (not by Stop), so Start may run again.
+            if (!cancellationToken.IsCancellationRequested) _isRunning = false;
         }
 
         private async Task ProcessStreamAsync(CancellationToken cancellationToken)
@@ -311,7 +316,7 @@ namespace AudioSupervisor.WPF
                                             Channels = expectedChannels
                                         });
 
-                                        if (framesProcessed % 500 == 0)
+                                        if (analyzeCounter % 500 == 0)
                                         {
                                             StatusChanged?.Invoke(this, $"✅ Lecture active ({framesProcessed} blocs)");
                                         }
@@ -398,14 +403,13 @@ namespace AudioSupervisor.WPF
             }
             catch (Exception ex)
             {
-                // A sample-rate error that escapes the read loop is swallowed here. The method
-                // then returns normally, so StreamAudioAsync takes the normal-exit path and does
-                // not reconnect.
+                // A sample-rate error that escapes the read loop (the decoder could not be created)
+                // is rethrown, so StreamAudioAsync reports it and reconnects.
                 if (ex.Message.Contains("sample rate changes") || ex.Message.Contains("Got a frame at sample rate"))
                 {
-                    Logger.Warning($"Flux '{_name}' : Le flux contient des frames avec différents sample rates (ignoré) - {ex.Message}");
-                    StatusChanged?.Invoke(this, "⚠️ Flux avec sample rates mixtes (continué malgré tout)");
-                    return; // Ne pas crasher
+                    Logger.Warning($"Flux '{_name}' : Le flux contient des frames avec différents sample rates - {ex.Message}");
+                    StatusChanged?.Invoke(this, "⚠️ Flux avec sample rates mixtes");
+                    throw;
                 }
                 
                 StatusChanged?.Invoke(this, $"Erreur MP3: {ex.Message}");
@@ -479,7 +483,7 @@ namespace AudioSupervisor.WPF
                                         Channels = channels
                                     });
 
-                                    if (framesProcessed % 500 == 0)
+                                    if (analyzeCounter % 500 == 0)
                                     {
                                         StatusChanged?.Invoke(this, $"✅ Lecture active ({framesProcessed} blocs)");
                                     }

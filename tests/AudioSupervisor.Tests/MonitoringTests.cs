@@ -97,6 +97,21 @@ public class MonitoringTests : IDisposable
     }
 
     [Fact]
+    public async Task StreamThatEndedStartsAgain()
+    {
+        using var radio = new LocalHttpServer(200, "application/ogg", File.ReadAllBytes(TestSupport.DataFile("tone.ogg")));
+        var source = SourceMonitoringService.ToViewModel(TestSupport.AddSource("Radio courte", radio.Url + "live"));
+
+        SourceMonitoringService.StartCapture(source, _alerts);
+        await TestSupport.WaitUntil(() => source.StreamCapture?.IsRunning == false);
+        Assert.True(SourceMonitoringService.StartCapture(source, _alerts));
+        await TestSupport.WaitUntil(() => radio.Bodies.Count == 2);
+        SourceMonitoringService.StopCapture(source);
+
+        Assert.Equal(2, radio.Bodies.Count);
+    }
+
+    [Fact]
     public async Task UnreachableStreamRecordsFluxDownOnce()
     {
         using var radio = new LocalHttpServer(404, "text/plain", []);

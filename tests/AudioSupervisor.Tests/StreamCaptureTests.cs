@@ -25,6 +25,26 @@ public class StreamCaptureTests
         Assert.InRange(data.Analysis.RmsLeftDbfs, -12, -3);
     }
 
+    /// <summary>MPEG-1 Layer III frame headers at 128 kbit/s, each followed by a zero payload.</summary>
+    private static IEnumerable<byte> Mp3Frames(int count, byte sampleRateByte, int frameLength) =>
+        Enumerable.Range(0, count).SelectMany(_ => new byte[] { 0xFF, 0xFB, sampleRateByte, 0x00 }.Concat(new byte[frameLength - 4]));
+
+    [Fact]
+    public async Task Mp3StreamWithMixedSampleRatesReportsAnError()
+    {
+        // 10 frames at 44.1 kHz, then 100 at 48 kHz.
+        byte[] mp3 = [.. Mp3Frames(10, 0x90, 417), .. Mp3Frames(100, 0x94, 384)];
+        using var server = new LocalHttpServer(200, "audio/mpeg", mp3);
+        using var capture = new StreamAudioCapture(server.Url + "radio", "Radio test", "mp3", new AudioAnalyzer());
+        var error = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
+        capture.ErrorOccurred += (_, ex) => error.TrySetResult(ex);
+
+        capture.Start();
+        var exception = await error.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Contains("sample rate", exception.Message);
+    }
+
     [Fact]
     public async Task MissingStreamReportsTheHttpErrorAndStopEndsTheRetries()
     {

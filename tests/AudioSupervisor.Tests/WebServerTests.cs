@@ -2,8 +2,13 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using AudioSupervisor.Core.Data;
 using AudioSupervisor.Core.Models;
 using AudioSupervisor.WPF.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Xunit;
 
 namespace AudioSupervisor.Tests;
@@ -108,6 +113,22 @@ public class WebServerTests
             SourceMonitoringService.SourceCommandRequested -= subscriber;
             await server.StopAsync();
         }
+    }
+
+    [Fact]
+    public void ModelBuiltTwiceHasTheSameSeed()
+    {
+        // No shared service provider, so each context builds its own model.
+        static AudioSupervisorDbContext NewContext() => new(new DbContextOptionsBuilder<AudioSupervisorDbContext>()
+            .UseSqlite("Data Source=:memory:").EnableServiceProviderCaching(false).Options);
+        using var first = NewContext();
+        var firstModel = first.GetService<IDesignTimeModel>().Model;
+        Thread.Sleep(50);
+        using var second = NewContext();
+        var secondModel = second.GetService<IDesignTimeModel>().Model;
+
+        Assert.False(first.GetService<IMigrationsModelDiffer>()
+            .HasDifferences(firstModel.GetRelationalModel(), secondModel.GetRelationalModel()));
     }
 
     [Fact]

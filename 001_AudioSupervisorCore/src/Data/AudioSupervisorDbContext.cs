@@ -83,21 +83,24 @@ public class AudioSupervisorDbContext : DbContext
             .Property(ac => ac.Type)
             .HasConversion<string>();
 
-        // Seed data: default admin user
+        // Seed values are fixed, so the model is the same each time it is built.
+        var seedDate = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        // Seed data: default admin user, with no password until one is set for it
         modelBuilder.Entity<User>().HasData(new User
         {
             Id = 1,
             Username = "admin",
-            PasswordHash = "$2a$11$JLz3Dd4GvDJZqPrJxUn3FeRgp1qV0tBSLJjZhN8ZkQKT8.HY3Q3Iq",
+            PasswordHash = string.Empty,
             Role = "admin",
-            CreatedAt = DateTime.UtcNow
+            CreatedAt = seedDate
         });
 
         // Seed default settings
         modelBuilder.Entity<Setting>().HasData(
-            new Setting { Key = "alert_cooldown_seconds", Value = "900", UpdatedAt = DateTime.UtcNow },
-            new Setting { Key = "retention_days", Value = "90", UpdatedAt = DateTime.UtcNow },
-            new Setting { Key = "alert_batching", Value = "true", UpdatedAt = DateTime.UtcNow }
+            new Setting { Key = "alert_cooldown_seconds", Value = "900", UpdatedAt = seedDate },
+            new Setting { Key = "retention_days", Value = "90", UpdatedAt = seedDate },
+            new Setting { Key = "alert_batching", Value = "true", UpdatedAt = seedDate }
         );
     }
 }

@@ -51,7 +51,9 @@ namespace AudioSupervisor.WPF.Services
         /// </summary>
         public static bool StartCapture(AudioSourceViewModel source, AlertService alertService)
         {
-            if (source.WasapiCapture != null || source.StreamCapture != null) return true;
+            // A stream capture that ended by itself is released, then started anew.
+            if (source.WasapiCapture != null || source.StreamCapture?.IsRunning == true) return true;
+            if (source.StreamCapture != null) StopCapture(source);
             if (LicenseManager.Instance.IsSessionExpired())
             {
                 source.Status = "❌ Session gratuite expirée";
