@@ -116,5 +116,5 @@ public partial class Alert
     /// </summary>
     public DateTime Timestamp { get; set; } = DateTime.UtcNow;
 
-    // Navigation: Event and AlertChannel, in Alert.cs
+    // Navigation: Event and AlertChannel, in Alert.Navigation.cs
 }
