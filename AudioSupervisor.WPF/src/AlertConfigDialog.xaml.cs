@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 
-using CommonLogger = AudioSupervisor.WPF.Logger;
-
 namespace AudioSupervisor.WPF;
 
 
@@ -65,7 +63,7 @@ public partial class AlertConfigDialog : Window
 
             // Save swallows its own errors, so the catch below does not see file write failures.
             AlertSettings.Save();
-            CommonLogger.Info("Configuration des alertes sauvegardée");
+            Logger.Info("Configuration des alertes sauvegardée");
 
             DialogResult = true;
             Close();

@@ -5,7 +5,7 @@ namespace AudioSupervisor.WPF
     /// <summary>
     /// Plain description of a capture device; the values are filled by whoever builds it.
     /// </summary>
-    public class AudioDeviceViewModel : System.ComponentModel.INotifyPropertyChanged
+    public class AudioDeviceViewModel : INotifyPropertyChanged
     {
         public string Id { get; set; } = "";
         public string FriendlyName { get; set; } = "";
@@ -18,6 +18,6 @@ namespace AudioSupervisor.WPF
         /// This event is declared but never raised here, so setting any property does not update a
         /// bound view.
         /// </summary>
-        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+        public event PropertyChangedEventHandler? PropertyChanged;
     }
 }

@@ -6,7 +6,7 @@ using AudioSupervisor.Core.Audio;
 namespace AudioSupervisor.WPF
 {
     // Represents a single audio source in the UI
-    public class AudioSourceViewModel : System.ComponentModel.INotifyPropertyChanged
+    public class AudioSourceViewModel : INotifyPropertyChanged
     {
         private string _status = "";
 
@@ -64,10 +64,10 @@ namespace AudioSupervisor.WPF
             set { _rmsRightPercent = value; OnPropertyChanged(nameof(RmsRightPercent)); }
         }
 
-        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+        public event PropertyChangedEventHandler? PropertyChanged;
         protected void OnPropertyChanged(string propertyName)
         {
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         public string? CustomName { get; set; }

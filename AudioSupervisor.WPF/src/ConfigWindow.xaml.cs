@@ -546,7 +546,7 @@ namespace AudioSupervisor.WPF
                         System.Diagnostics.Process.Start(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "");
                         // The new process is started before shutdown; the language is saved first
                         // so the relaunched instance reads it.
-                        System.Windows.Application.Current.Shutdown();
+                        Application.Current.Shutdown();
                     }
                     else
                     {
