@@ -93,16 +93,15 @@ namespace AudioSupervisor.WPF
                 }
 
                 // Récupérer le codec
-                string codec = CodecComboBox.SelectedIndex switch
+                // Saving turns any unknown hint into "auto", because index 3 maps back to "auto"
+                // and not to the original value.
+                CodecHint = CodecComboBox.SelectedIndex switch
                 {
                     0 => "mp3",
                     1 => "aac",
                     2 => "ogg",
                     _ => "auto"
                 };
-                // Saving turns any unknown hint into "auto", because index 3 maps back to "auto"
-                // and not to the original value.
-                CodecHint = codec;
             }
 
             // Setting DialogResult is what lets ShowDialog return true to the caller; an early
